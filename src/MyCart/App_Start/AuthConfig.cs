@@ -1,0 +1,9 @@
+namespace MyCart
+{
+    public static class AuthConfig
+    {
+        public static void RegisterAuth()
+        {
+        }
+    }
+}
