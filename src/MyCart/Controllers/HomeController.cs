@@ -86,7 +86,7 @@ namespace MyCart.Controllers
             {
                 OrderNo = Request["orderno"].ToString();
             }
-            if (!string.IsNullOrEmpty(OrderNo))
+            if (!string.IsNullOrEmpty(OrderNo) && Session["users"] == null)
             {
                 return RedirectToAction("Index", "Home", new { orderno = OrderNo });
             }
@@ -121,6 +121,7 @@ namespace MyCart.Controllers
                 }
             }
             List<UserInfo> users = (List<UserInfo>)Session["users"];
+            users[0].OrderNo = OrderNo ?? users[0].OrderNo;
 
             if (users[0] != null && string.IsNullOrEmpty(users[0].UserName) && !string.IsNullOrEmpty(Request["ct"]))
             {
@@ -401,7 +402,7 @@ namespace MyCart.Controllers
                     {
                         Debug.WriteLine("UpdateCartItems:" + Convert.ToString(ex.Message));
                     }
-                    System.Web.HttpContext.Current.Session["CartItems"] = users[0].CartItems;
+                    System.Web.HttpContext.Current.Session["CartItem"] = users[0].CartItems;
                     return Json(new { success = true, user = users[0], msg = "" }, JsonRequestBehavior.AllowGet);
                 }
             }
@@ -536,6 +537,7 @@ namespace MyCart.Controllers
             return Json(new { status = false, msg = "Error while creating Order!" }, JsonRequestBehavior.AllowGet);
         }
 
+        [NonAction]
         public void UpdateAdditionalInfoForOrder(string MasterCustomerId, string SubCustomerId, string OrderNo, decimal orderlineNo, string ProductId)
         {
             try
