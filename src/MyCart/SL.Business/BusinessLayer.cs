@@ -215,6 +215,7 @@ namespace SL.Business
                 {
                     question.AnswerText = answer.AnswerText;
                     question.IsAnswered = true;
+                    question.OrderNumber = answer.OrderNumber;
                 }
             }
             return questions;
