@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
+
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MyCart.Tests
