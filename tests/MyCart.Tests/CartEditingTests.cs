@@ -49,6 +49,7 @@ namespace MyCart.Tests
             jane.Json("/Home/GetCartData");
             JsonElement updated = jane.Post("/Home/UpdateCartItems", new { oitems = new[] { new { WebShoppingCartItemId = 4, Quantity = 3 }, new { WebShoppingCartItemId = 5, Quantity = 2 } }, shipviacode = "UPS" });
             Assert.True(updated.P("success").GetBoolean());
+            Assert.Equal(3, jane.Json("/Home/GetOrderAdditionalInfos?productcode=104").P("user.CartItems.0.Quantity").GetInt32());
             Assert.Equal("SELECTED", updated.P("user.ShippViaCodes").EnumerateArray().First(c => c.P("VALUE").GetString() == "UPS").P("SELECTED").GetString());
             List<JsonElement> items = jane.CartItems();
             Assert.Equal(3, items.First(i => i.P("WebShoppingCartItemId").GetInt64() == 4).P("Quantity").GetInt32());

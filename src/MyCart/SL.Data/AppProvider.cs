@@ -1,6 +1,5 @@
 using App.BO;
 using Personify;
-using SL.Business;
 using System;
 using System.Collections.Generic;
 using System.Linq;
