@@ -22,14 +22,13 @@ namespace MyCart.Tests
         [Fact]
         public void RemovingTheMeetingTakesItsSubsystemAndAnswers()
         {
-            Shopper jane = site.Shopper(Seed.Jane);
-            jane.Json("/Home/GetCartData");
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             jane.Answer(new Dictionary<long, string> { [1] = "Vegetarian" });
             Assert.True(jane.Json("/Home/RemoveCartItem?WebShoppingCartItemId=1").P("success").GetBoolean());
             List<JsonElement> items = jane.CartItems();
             Assert.DoesNotContain(items, i => i.P("Subsystem").GetString() == "MTG");
             Assert.Contains(items, i => i.P("Description").GetString() == "Ethics Webinar");
-            Assert.False(jane.Question(1, "/Home/GetOrderAdditionalInfos?productcode=101", "user.AdditionalInfo").P("IsAnswered").GetBoolean());
+            Assert.False(jane.MeetingQuestion(1).P("IsAnswered").GetBoolean());
             Assert.True(jane.Json("/Home/CheckShippingCountryIsEligible").P("success").GetBoolean());
         }
 
@@ -45,8 +44,7 @@ namespace MyCart.Tests
         [Fact]
         public void UpdateSetsQuantitiesAndShipVia()
         {
-            Shopper jane = site.Shopper(Seed.Jane);
-            jane.Json("/Home/GetCartData");
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             JsonElement updated = jane.Post("/Home/UpdateCartItems", new { oitems = new[] { new { WebShoppingCartItemId = 4, Quantity = 3 }, new { WebShoppingCartItemId = 5, Quantity = 2 } }, shipviacode = "UPS" });
             Assert.True(updated.P("success").GetBoolean());
             Assert.Equal(3, jane.Json("/Home/GetOrderAdditionalInfos?productcode=104").P("user.CartItems.0.Quantity").GetInt32());
@@ -60,8 +58,7 @@ namespace MyCart.Tests
         [Fact]
         public void ValidateCartSendsARenewalToJoin()
         {
-            Shopper pierre = site.Shopper(Seed.Pierre);
-            pierre.Json("/Home/GetCartData");
+            Shopper pierre = site.ShopperWithCart(Seed.Pierre);
             Assert.Equal("/Join?orderno=1000000001", pierre.Json("/Home/ValidateCart").P("JoinRedirectUrl").GetString());
             JsonElement jane = site.Shopper(Seed.Jane).Json("/Home/ValidateCart");
             Assert.True(jane.P("isOnlyorderitemsincart").GetBoolean());

@@ -28,8 +28,7 @@ namespace MyCart.Tests
                     Interlocked.Increment(ref calls);
                 }
             });
-            Shopper jane = site.Shopper(Seed.Jane);
-            jane.Json("/Home/GetCartData");
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             jane.Answer(new Dictionary<long, string> { [1] = "Vegetarian" });
             jane.Json("/Home/GetTax?ShippingId=UPS");
             JsonElement declined = jane.Post("/Home/Payment", Card("4111111111111112"));
@@ -39,7 +38,7 @@ namespace MyCart.Tests
             Assert.True(paid.P("status").GetBoolean());
             string number = paid.P("order.OrderNumber").GetString();
             Assert.Empty(jane.CartItems());
-            Assert.Equal(number, jane.Question(1, "/Home/GetOrderAdditionalInfos?productcode=101", "user.AdditionalInfo").P("OrderNumber").GetString());
+            Assert.Equal(number, jane.MeetingQuestion(1).P("OrderNumber").GetString());
             string confirmation = jane.Page("/Home/Confirmation");
             Assert.Contains(number, confirmation);
             Assert.Contains("Ethics Webinar", confirmation);
@@ -50,8 +49,7 @@ namespace MyCart.Tests
         [Fact]
         public void ZeroDollarOrderIsSavedWithoutACard()
         {
-            Shopper pierre = site.Shopper(Seed.Pierre);
-            pierre.Json("/Home/GetCartData");
+            Shopper pierre = site.ShopperWithCart(Seed.Pierre);
             pierre.Json("/Home/GetTax");
             Assert.False(pierre.Json("/Home/SaveOrder").P("status").GetBoolean());
             pierre.Json("/Home/ApplyCouponforOrder?Coupon=FREEORDER&actionstring=apply");

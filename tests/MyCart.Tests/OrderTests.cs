@@ -9,17 +9,10 @@ namespace MyCart.Tests
             this.site = site;
         }
 
-        private Shopper SignedInWithCart(string customer)
-        {
-            Shopper shopper = site.Shopper(customer);
-            shopper.Json("/Home/GetCartData");
-            return shopper;
-        }
-
         [Fact]
         public void TaxOrderSummaryAddsShippingAndTaxToTheCart()
         {
-            JsonElement order = SignedInWithCart(Seed.Jane).Json("/Home/GetTax?ShippingId=UPS").P("user.OrderSummary");
+            JsonElement order = site.ShopperWithCart(Seed.Jane).Json("/Home/GetTax?ShippingId=UPS").P("user.OrderSummary");
             List<string> lines = order.P("Details").EnumerateArray().Select(l => l.P("Description").GetString()).ToList();
             Assert.Contains("Pre-meeting Workshop", lines);
             Assert.Contains("Practice Guide (book)", lines);
@@ -33,7 +26,7 @@ namespace MyCart.Tests
         [Fact]
         public void RenewalOrderIsTheSavedOrder()
         {
-            JsonElement order = SignedInWithCart(Seed.Pierre).Json("/Home/GetTax").P("user.OrderSummary");
+            JsonElement order = site.ShopperWithCart(Seed.Pierre).Json("/Home/GetTax").P("user.OrderSummary");
             Assert.Equal("1000000001", order.P("OrderNumber").GetString());
             Assert.All(order.P("Details").EnumerateArray(), l => Assert.True(l.P("IsInCart").GetBoolean()));
         }
@@ -49,7 +42,7 @@ namespace MyCart.Tests
         [Fact]
         public void KnownCouponLowersTheTotal()
         {
-            Shopper jane = SignedInWithCart(Seed.Jane);
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             decimal total = jane.Json("/Home/GetTax?ShippingId=UPS").P("user.OrderSummary.TotalAmountDue").GetDecimal();
             Assert.Equal("Coupon not found", jane.Json("/Home/ApplyCouponforOrder?Coupon=NOPE&actionstring=apply").P("msg").GetString());
             JsonElement applied = jane.Json("/Home/ApplyCouponforOrder?Coupon=SAVE10&actionstring=apply");

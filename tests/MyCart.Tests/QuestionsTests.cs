@@ -9,17 +9,10 @@ namespace MyCart.Tests
             this.site = site;
         }
 
-        private Shopper JaneWithCart()
-        {
-            Shopper jane = site.Shopper(Seed.Jane);
-            jane.Json("/Home/GetCartData");
-            return jane;
-        }
-
         [Fact]
         public void QuestionsOfTheCartsProductsAreListedOnce()
         {
-            JsonElement infos = JaneWithCart().Json("/Home/GetAdditionalInfo").P("user.0.Infos");
+            JsonElement infos = site.ShopperWithCart(Seed.Jane).Json("/Home/GetAdditionalInfo").P("user.0.Infos");
             Assert.Equal(new long[] { 1, 2, 3 }, infos.EnumerateArray().Select(q => q.P("QuestionId").GetInt64()).OrderBy(id => id));
             Assert.All(infos.EnumerateArray(), q => Assert.Equal("101", q.P("productID").GetString()));
         }
@@ -27,7 +20,7 @@ namespace MyCart.Tests
         [Fact]
         public void AnswersAreSavedAndTakenBack()
         {
-            Shopper jane = JaneWithCart();
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             Assert.True(jane.Answer(new Dictionary<long, string> { [1] = "Vegetarian", [2] = "M" }).P("success").GetBoolean());
             Assert.Equal("Vegetarian", jane.Question(1).P("AnswerText").GetString());
             Assert.Equal("Medium", jane.Question(2).P("AnswerText").GetString());
@@ -40,7 +33,7 @@ namespace MyCart.Tests
         [Fact]
         public void ProductQuestionsComeWithEmergencyContacts()
         {
-            Shopper jane = JaneWithCart();
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             JsonElement user = jane.Json("/Home/GetOrderAdditionalInfos?productcode=101").P("user");
             Assert.Equal("Annual Meeting 2027", user.P("CartItems.0.Description").GetString());
             Assert.Equal(3, user.P("AdditionalInfo").GetArrayLength());
@@ -51,10 +44,10 @@ namespace MyCart.Tests
         [Fact]
         public void AnswersOutsideAnOrderTakeItsNumber()
         {
-            Shopper jane = JaneWithCart();
+            Shopper jane = site.ShopperWithCart(Seed.Jane);
             jane.Answer(new Dictionary<long, string> { [1] = "Vegan" });
             Assert.True(jane.Json("/Home/UpdateAdditionalInfoForOrder?OrderNo=555").P("status").GetBoolean());
-            Assert.Equal("555", jane.Question(1, "/Home/GetOrderAdditionalInfos?productcode=101", "user.AdditionalInfo").P("OrderNumber").GetString());
+            Assert.Equal("555", jane.MeetingQuestion(1).P("OrderNumber").GetString());
         }
     }
 }

@@ -66,6 +66,14 @@ namespace MyCart.Tests
             return shopper;
         }
 
+        // A signed-in shopper whose cart GetCartData has loaded, as the Cart page does before any other call.
+        public Shopper ShopperWithCart(string customer)
+        {
+            Shopper shopper = Shopper(customer);
+            shopper.Json("/Home/GetCartData");
+            return shopper;
+        }
+
         public void Dispose()
         {
             server.Kill(true);
@@ -124,6 +132,12 @@ namespace MyCart.Tests
         public JsonElement Question(long questionId, string path = "/Home/GetAdditionalInfo", string infos = "user.0.Infos")
         {
             return Json(path).P(infos).EnumerateArray().First(q => q.P("QuestionId").GetInt64() == questionId);
+        }
+
+        // A meeting question as the product's questions list it, with its answer's order number.
+        public JsonElement MeetingQuestion(long questionId)
+        {
+            return Question(questionId, "/Home/GetOrderAdditionalInfos?productcode=101", "user.AdditionalInfo");
         }
 
         // Answers the cart's questions: question id -> SelectedSubCode, or null to take the answer back.
