@@ -14,6 +14,7 @@ namespace MyCart.Tests
         {
             Shopper jane = site.Shopper(Seed.Jane);
             Assert.True(jane.Json("/Home/RemoveCartItem?WebShoppingCartItemId=3").P("success").GetBoolean());
+            Assert.False(jane.Json("/Home/RemoveCartItem?WebShoppingCartItemId=3").P("success").GetBoolean());
             List<string> items = jane.CartDescriptions();
             Assert.DoesNotContain("Practice Guide (book)", items);
             Assert.Contains("Ethics Webinar", items);

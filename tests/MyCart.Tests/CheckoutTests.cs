@@ -29,6 +29,7 @@ namespace MyCart.Tests
                 }
             });
             Shopper jane = site.ShopperWithCart(Seed.Jane);
+            Assert.Contains("There is no order to confirm", jane.Page("/Home/Confirmation"));
             jane.Answer(new Dictionary<long, string> { [1] = "Vegetarian" });
             jane.Json("/Home/GetTax?ShippingId=UPS");
             JsonElement declined = jane.Post("/Home/Payment", Card("4111111111111112"));

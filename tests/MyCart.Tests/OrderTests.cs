@@ -48,6 +48,10 @@ namespace MyCart.Tests
             JsonElement applied = jane.Json("/Home/ApplyCouponforOrder?Coupon=SAVE10&actionstring=apply");
             Assert.True(applied.P("success").GetBoolean());
             Assert.Equal(total - 10, applied.P("user.TotalAmountDue").GetDecimal());
+            JsonElement removed = jane.Json("/Home/ApplyCouponforOrder?Coupon=SAVE10&actionstring=remove");
+            Assert.True(removed.P("success").GetBoolean());
+            Assert.Equal(total, removed.P("user.TotalAmountDue").GetDecimal());
+            Assert.False(jane.Json("/Home/ApplyCouponforOrder?Coupon=SAVE10&actionstring=remove").P("success").GetBoolean());
         }
 
         [Fact]
@@ -72,14 +76,15 @@ namespace MyCart.Tests
         {
             Shopper pierre = site.Shopper(Seed.Pierre);
             string address = "/Home/SaveAddress?AddressId=0&country=USA&address_1=5+Elm+St&postal_code=02108&shiptoflag=false&billtoflag=false&includeweb=false";
-            JsonElement saved = pierre.Json(address + "&city=Boston&state=MA&addresstype=Home");
+            JsonElement saved = pierre.Json(address.Replace("shiptoflag=false", "shiptoflag=true") + "&city=Boston&state=MA&addresstype=Home");
             Assert.True(saved.P("status").GetBoolean());
-            Assert.Contains(saved.P("user.Addresses").EnumerateArray(), a => a.P("City").GetString() == "Boston");
+            Assert.Equal(new[] { "Boston" }, saved.P("user.Addresses").EnumerateArray().Where(a => a.P("ShipToFlag").GetBoolean()).Select(a => a.P("City").GetString()));
             Assert.Equal("City is required.", pierre.Json(address + "&state=MA&addresstype=Home").P("msg").GetString());
             Assert.Equal("State is required.", pierre.Json(address + "&city=Boston&addresstype=Home").P("msg").GetString());
-            JsonElement billing = pierre.Json(address + "&city=Boston&state=MA&addresstype=Billing").P("user");
+            JsonElement billing = site.Shopper(Seed.Acme).Json(address.Replace("billtoflag=false", "billtoflag=true") + "&city=Boston&state=MA&addresstype=Billing").P("user");
             Assert.Equal(3, billing.P("CCTypes").GetArrayLength());
             Assert.Equal(JsonValueKind.Object, billing.P("OrderSummary").ValueKind);
+            Assert.True(billing.P("Addresses.0.BillToFlag").GetBoolean());
         }
     }
 }

@@ -48,6 +48,7 @@ namespace MyCart.Tests
             jane.Answer(new Dictionary<long, string> { [1] = "Vegan" });
             Assert.True(jane.Json("/Home/UpdateAdditionalInfoForOrder?OrderNo=555").P("status").GetBoolean());
             Assert.Equal("555", jane.MeetingQuestion(1).P("OrderNumber").GetString());
+            Assert.False(site.Shopper().Json("/Home/UpdateAdditionalInfoForOrder?OrderNo=555").P("status").GetBoolean());
         }
     }
 }

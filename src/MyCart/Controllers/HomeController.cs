@@ -341,7 +341,7 @@ namespace MyCart.Controllers
             {
                 List<WebShoppingCartItem> _webitems = BusinessLayer.GetWebShoppingCartItems(msnid, subid, ANon, null);
 
-                string strSubsystem = _webitems.Where(x => x.WebShoppingCartItemId == WebShoppingCartItemId).Select(x => x.Subsystem).FirstOrDefault().ToString();
+                string strSubsystem = _webitems.Where(x => x.WebShoppingCartItemId == WebShoppingCartItemId).Select(x => x.Subsystem).FirstOrDefault();
                 string strProduct = _webitems.Where(x => x.WebShoppingCartItemId == WebShoppingCartItemId).Select(x => x.ProductId).FirstOrDefault().ToString();
 
                 BusinessLayer.RemoveAdditionlInfoForProductID(msnid, strProduct);
@@ -560,6 +560,7 @@ namespace MyCart.Controllers
             catch (Exception ex)
             {
                 Debug.WriteLine("UpdateAdditionalInfoForOrder:" + Convert.ToString(ex.Message));
+                return Json(new { status = false }, JsonRequestBehavior.AllowGet);
             }
             return Json(new { status = true }, JsonRequestBehavior.AllowGet);
         }
@@ -599,7 +600,8 @@ namespace MyCart.Controllers
             users[0].CartItems = BusinessLayer.GetWebShoppingCartItems(users[0].MasterCustomerId, users[0].SubCustomerId, users[0].AnonymousUserID, null);
             Session["users"] = users;
             OrderSummary _OrderSummary = System.Web.HttpContext.Current.Session["OrderProducts"] as OrderSummary;
-            _OrderSummary.Products = _OrderSummary.Products.Where(x => x.ParentProduct != "NEWMBR" || (x.ParentProduct == "NEWMBR" && x.Description != "New Member Packet")).OrderBy(x => x.ParentProduct).ToList();
+            if (_OrderSummary != null)
+                _OrderSummary.Products = _OrderSummary.Products.Where(x => x.ParentProduct != "NEWMBR" || (x.ParentProduct == "NEWMBR" && x.Description != "New Member Packet")).OrderBy(x => x.ParentProduct).ToList();
             ViewBag.OrderSummary = _OrderSummary;
             if (_OrderSummary != null)
             {
@@ -662,7 +664,7 @@ namespace MyCart.Controllers
                 {
                     MessageResult _addaddres = BusinessLayer.AddAddress(AddressId, _users[0].MasterCustomerId, _users[0].SubCustomerId, _users[0].FirstName, _users[0].LastName, addresstype,
                         address_1, address_2, address_3, address_4, city, state, country,
-                        postal_code, false, false, includeweb, companyName, false, "");
+                        postal_code, shiptoflag, billtoflag, includeweb, companyName, false, "");
                     if (_addaddres.Status)
                     {
                         _users[0].Addresses = BusinessLayer.GetCustomerAddresses(_users[0].MasterCustomerId, _users[0].SubCustomerId);
@@ -682,7 +684,7 @@ namespace MyCart.Controllers
                             if (_users != null)
                             {
                                 _users[0].OrderSummary = null;
-                                string BillAddressId = _users[0].Addresses.Where(x => x.ShipToFlag == true).FirstOrDefault().CustomerAddressId.ToString();
+                                string BillAddressId = _users[0].Addresses.Where(x => x.BillToFlag == true).Select(x => x.CustomerAddressId.ToString()).FirstOrDefault();
 
                                 EntireOrderSummaryParameters entireOrderParameters = null;
                                 if (_users[0].OrderSummary == null)
@@ -753,7 +755,7 @@ namespace MyCart.Controllers
         {
             try
             {
-                TaxAndShippingResult result = Shopping.Data.AppProvider.APIApplyPromoCode(Coupon);
+                TaxAndShippingResult result = actionstring.ToLower() == "remove" ? Shopping.Data.AppProvider.APIRemovePromoCode(Coupon) : Shopping.Data.AppProvider.APIApplyPromoCode(Coupon);
                 if (result != null)
                 {
                     bool booleanStatus = false;
@@ -781,7 +783,7 @@ namespace MyCart.Controllers
                                     booleanStatus = true;
                             }
                         }
-                        if (booleanStatus)
+                        if (!booleanStatus)
                             return Json(new { success = true, user = result, msg = "Coupon removed successfully." }, JsonRequestBehavior.AllowGet);
                     }
 
@@ -938,6 +940,7 @@ namespace MyCart.Controllers
                                                     };
                                                     if (selectedsubcodesarray != null && selectedsubcodesarray.selectedsubcodes.Count() > 0)
                                                     {
+                                                        data[k].SelectedSubCode = string.Empty;
                                                         for (int select = 0; select < selectedsubcodesarray.selectedsubcodes.Count(); select++)
                                                         {
                                                             newVal += question.AdditionalSubCodes.Where(x => x.OptionCode == selectedsubcodesarray.selectedsubcodes[select]).FirstOrDefault().OptionCode + " ";

@@ -142,7 +142,7 @@ namespace SL.Business
                 return new MessageResult { ErrorMessage = structure == null ? "Addresses in this country are not supported." : missing + " is required." };
             }
             Address address = addressId == 0
-                ? new Address { CustomerAddressId = Db.Addresses.Max(x => x.CustomerAddressId) + 1, MasterCustomerId = masterCustomerId, SubCustomerId = subCustomerId, ShipToFlag = shipToFlag, BillToFlag = billToFlag }
+                ? new Address { CustomerAddressId = Db.Addresses.Max(x => x.CustomerAddressId) + 1, MasterCustomerId = masterCustomerId, SubCustomerId = subCustomerId }
                 : GetCustomerAddresses(masterCustomerId, subCustomerId).Find(x => x.CustomerAddressId == addressId);
             if (address == null)
             {
@@ -161,6 +161,14 @@ namespace SL.Business
             if (addressId == 0)
             {
                 Db.Addresses.Add(address);
+            }
+            if (shipToFlag)
+            {
+                ChangeDefaultAddress(masterCustomerId, subCustomerId, address.CustomerAddressId.ToString(), true);
+            }
+            if (billToFlag)
+            {
+                ChangeDefaultAddress(masterCustomerId, subCustomerId, address.CustomerAddressId.ToString(), false);
             }
             return new MessageResult { Status = true };
         }

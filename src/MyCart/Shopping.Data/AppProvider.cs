@@ -38,5 +38,20 @@ namespace Shopping.Data
             }
             return order;
         }
+
+        // Takes a coupon back off the order being checked out; a code not on the order finds nothing.
+        public static TaxAndShippingResult APIRemovePromoCode(string promoCode)
+        {
+            EntireOrderSummaryParameters order = SL.Data.AppProvider.CheckoutOrder;
+            CouponDetails coupon = order == null ? null : order.Coupons.Find(x => x.Code == promoCode);
+            if (coupon == null)
+            {
+                return null;
+            }
+            order.Coupons.Remove(coupon);
+            order.TotalAmountDue = Math.Max(0, order.SubTotal + order.ShippingAmount + order.TaxAmount - order.Coupons.Sum(x => x.Amount));
+            order.OrderBalance = order.TotalAmountDue;
+            return order;
+        }
     }
 }
