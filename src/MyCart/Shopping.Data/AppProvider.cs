@@ -33,8 +33,7 @@ namespace Shopping.Data
             if (coupon != null && !order.Coupons.Any(x => x.Code == promoCode))
             {
                 order.Coupons.Add(new CouponDetails { Code = coupon.VALUE, Amount = coupon.AMOUNT });
-                order.TotalAmountDue = Math.Max(0, order.TotalAmountDue - coupon.AMOUNT);
-                order.OrderBalance = order.TotalAmountDue;
+                CountTotal(order);
             }
             return order;
         }
@@ -49,9 +48,15 @@ namespace Shopping.Data
                 return null;
             }
             order.Coupons.Remove(coupon);
+            CountTotal(order);
+            return order;
+        }
+
+        // The order's total less its coupons, never below zero.
+        private static void CountTotal(EntireOrderSummaryParameters order)
+        {
             order.TotalAmountDue = Math.Max(0, order.SubTotal + order.ShippingAmount + order.TaxAmount - order.Coupons.Sum(x => x.Amount));
             order.OrderBalance = order.TotalAmountDue;
-            return order;
         }
     }
 }
