@@ -234,9 +234,9 @@ namespace MyCart.Controllers
 
                     users[0].CartItems = users[0].CartItems.Where(x => x.ProductCode.ToUpper() != "STUDENT_TRAVEL_FUND" && x.ProductCode.ToUpper() != "OTHER_CONTRIBUTIONS").ToList();
                     _webitems = _webitems.Where(x => (x.ProductCode.ToUpper() == "STUDENT_TRAVEL_FUND" || x.ProductCode.ToUpper() == "OTHER_CONTRIBUTIONS") && x.IsInOrder == false).ToList();
-                    foreach (var indxp in _webitems)
+                    foreach (var item in _webitems)
                     {
-                        users[0].CartItems.Add(indxp);
+                        users[0].CartItems.Add(item);
                     }
                 }
                 catch (Exception ex)
@@ -312,9 +312,9 @@ namespace MyCart.Controllers
 
         public ActionResult RemoveCartItem(long WebShoppingCartItemId)
         {
-            string msnid = null;
-            int subid = 0;
-            string ANon = null;
+            string masterCustomerId = null;
+            int subCustomerId = 0;
+            string anonymousUserId = null;
 
             if (Session["users"] != null)
             {
@@ -322,41 +322,41 @@ namespace MyCart.Controllers
                 List<UserInfo> users = (List<UserInfo>)Session["users"];
                 if (users != null && users.Count > index && users[index] != null)
                 {
-                    msnid = users[0].MasterCustomerId;
-                    subid = users[0].SubCustomerId;
-                    ANon = users[0].AnonymousUserID;
+                    masterCustomerId = users[0].MasterCustomerId;
+                    subCustomerId = users[0].SubCustomerId;
+                    anonymousUserId = users[0].AnonymousUserID;
                 }
             }
             else
             {
                 if (!string.IsNullOrEmpty(Request.Cookies["AID"].Value))
                 {
-                    ANon = Convert.ToString(Request.Cookies["AID"].Value);
-                    Session["ShoppingGUID"] = ANon;
+                    anonymousUserId = Convert.ToString(Request.Cookies["AID"].Value);
+                    Session["ShoppingGUID"] = anonymousUserId;
                 }
                 else
                     return RedirectToAction("Index", "Home");
             }
-            if (!string.IsNullOrEmpty(msnid) || !string.IsNullOrEmpty(ANon))
+            if (!string.IsNullOrEmpty(masterCustomerId) || !string.IsNullOrEmpty(anonymousUserId))
             {
-                List<WebShoppingCartItem> _webitems = BusinessLayer.GetWebShoppingCartItems(msnid, subid, ANon, null);
+                List<WebShoppingCartItem> _webitems = BusinessLayer.GetWebShoppingCartItems(masterCustomerId, subCustomerId, anonymousUserId, null);
 
                 string strSubsystem = _webitems.Where(x => x.WebShoppingCartItemId == WebShoppingCartItemId).Select(x => x.Subsystem).FirstOrDefault();
                 string strProduct = _webitems.Where(x => x.WebShoppingCartItemId == WebShoppingCartItemId).Select(x => x.ProductId).FirstOrDefault().ToString();
 
-                BusinessLayer.RemoveAdditionlInfoForProductID(msnid, strProduct);
-                bool res = (strSubsystem == "MTG" || strSubsystem == "MBR") ? BusinessLayer.RemoveProductWebCartItems(msnid, subid, ANon, strSubsystem) // Removing all products of the selected category 
-                    : BusinessLayer.RemoveWebCartItems(msnid, subid, ANon, WebShoppingCartItemId);
+                BusinessLayer.RemoveAdditionlInfoForProductID(masterCustomerId, strProduct);
+                bool res = (strSubsystem == "MTG" || strSubsystem == "MBR") ? BusinessLayer.RemoveProductWebCartItems(masterCustomerId, subCustomerId, anonymousUserId, strSubsystem) // Removing all products of the selected category 
+                    : BusinessLayer.RemoveWebCartItems(masterCustomerId, subCustomerId, anonymousUserId, WebShoppingCartItemId);
                 if (res)
                 {
-                    _webitems = BusinessLayer.GetWebShoppingCartItems(msnid, subid, ANon, null);
+                    _webitems = BusinessLayer.GetWebShoppingCartItems(masterCustomerId, subCustomerId, anonymousUserId, null);
                     try {
                         List<WebShoppingCartItem> _otheritems = _webitems;
                         _webitems = _webitems.Where(x => x.ProductCode.ToUpper() != "STUDENT_TRAVEL_FUND" && x.ProductCode.ToUpper() != "OTHER_CONTRIBUTIONS").ToList();
                         _otheritems = _otheritems.Where(x => (x.ProductCode.ToUpper() == "STUDENT_TRAVEL_FUND" || x.ProductCode.ToUpper() == "OTHER_CONTRIBUTIONS") && x.IsInOrder == false).ToList();
-                        foreach (var tool in _otheritems)
+                        foreach (var item in _otheritems)
                         {
-                            _webitems.Add(tool);
+                            _webitems.Add(item);
                         }
                     }
                     catch (Exception ex)
@@ -393,9 +393,9 @@ namespace MyCart.Controllers
                         List<WebShoppingCartItem> _webitems = users[0].CartItems;
                         users[0].CartItems = users[0].CartItems.Where(x => x.ProductCode.ToUpper() != "STUDENT_TRAVEL_FUND" && x.ProductCode.ToUpper() != "OTHER_CONTRIBUTIONS").ToList();
                         _webitems = _webitems.Where(x => (x.ProductCode.ToUpper() == "STUDENT_TRAVEL_FUND" || x.ProductCode.ToUpper() == "OTHER_CONTRIBUTIONS") && x.IsInOrder == false).ToList();
-                        foreach (var tool in _webitems)
+                        foreach (var item in _webitems)
                         {
-                            users[0].CartItems.Add(tool);
+                            users[0].CartItems.Add(item);
                         }
                     }
                     catch (Exception ex)
