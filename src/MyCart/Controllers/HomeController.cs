@@ -303,7 +303,7 @@ namespace MyCart.Controllers
                     users[0].CartItems = (List<WebShoppingCartItem>)Session["CartItem"];
                     users[0].CartItems = users[0].CartItems.Where(x => Convert.ToString(x.ProductId) == productcode).ToList();
                     users[0].AdditionalInfo = BusinessLayer.GetAdditionalOrderInfo(productcode, users[0].MasterCustomerId, users[0].SubCustomerId);
-                    users[0].EmergencyContactInfos = AppProvider.GetEmergingContacts(users[0].MasterCustomerId, users[0].SubCustomerId, null);
+                    users[0].EmergencyContactInfos = AppProvider.GetEmergencyContacts(users[0].MasterCustomerId, users[0].SubCustomerId, null);
                     return Json(new { success = true, user = users[0] }, JsonRequestBehavior.AllowGet);
                 }
             }

@@ -93,7 +93,7 @@ namespace SL.Data
             return Db.Codes.Where(x => x.TYPE == type && x.SUBTYPE == subtype).ToList();
         }
 
-        public static List<EmergencyContactInfo> GetEmergingContacts(string masterCustomerId, int subCustomerId, string contactType)
+        public static List<EmergencyContactInfo> GetEmergencyContacts(string masterCustomerId, int subCustomerId, string contactType)
         {
             return Db.EmergencyContacts.Where(x => x.MasterCustomerId == masterCustomerId && x.SubCustomerId == subCustomerId).ToList();
         }
