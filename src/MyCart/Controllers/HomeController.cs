@@ -542,7 +542,7 @@ namespace MyCart.Controllers
         {
             try
             {
-                BusinessLayer.UpdateOrderNoToAdditionlInfo(MasterCustomerId, SubCustomerId.ToString(), OrderNo, orderlineNo, ProductId);
+                BusinessLayer.UpdateOrderNoToAdditionlInfo(MasterCustomerId, SubCustomerId, OrderNo, orderlineNo, ProductId);
             }
             catch (Exception ex)
             {

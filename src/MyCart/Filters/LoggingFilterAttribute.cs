@@ -27,7 +27,7 @@ namespace MyCart
             {
                 List<UserInfo> user = context.HttpContext.Session["users"] as List<UserInfo>;
                 user[0].CartItems = AppProvider.GetShoppingCartItems(user[0].MasterCustomerId, user[0].SubCustomerId, null, null, null, null, null, null);
-                System.Web.HttpContext.Current.Session["CartCount"] = (int)user[0].CartItems.Count;
+                System.Web.HttpContext.Current.Session["CartCount"] = user[0].CartItems.Count;
 
             }
 
@@ -57,15 +57,15 @@ namespace MyCart
                         string[] vals = customerIndentifierInfo.Split('|');
                         if (vals != null && vals.Length == 2)
                         {
-                            SL.Business.UserInfo userInfo = BusinessLayer.APIGetUserInfoById(vals[0], (int)Convert.ToInt16(vals[1]));
+                            SL.Business.UserInfo userInfo = BusinessLayer.APIGetUserInfoById(vals[0], Convert.ToInt16(vals[1]));
                             if (userInfo != null)
                             {
                                 userInfo.MembershipExists = false;  //Set default for auto-login scenarios.
-                                userInfo.CurrentMemberships = BusinessLayer.GetActiveMemberships(userInfo.MasterCustomerId, (int)userInfo.SubCustomerId, false);
+                                userInfo.CurrentMemberships = BusinessLayer.GetActiveMemberships(userInfo.MasterCustomerId, userInfo.SubCustomerId, false);
                                 if (userInfo.CurrentMemberships != null && userInfo.CurrentMemberships.Count > 0) userInfo.MembershipExists = true;
-                                userInfo.FutureMemberships = AppProvider.GetFutureMemberships(userInfo.MasterCustomerId, (int)userInfo.SubCustomerId, false);
-                                userInfo.PastMemberships = AppProvider.GetPastMemberships(userInfo.MasterCustomerId, (int)userInfo.SubCustomerId, false);
-                                userInfo.CartItems = AppProvider.GetShoppingCartItems(userInfo.MasterCustomerId, (int)userInfo.SubCustomerId, null, null, null, null, null, null);
+                                userInfo.FutureMemberships = AppProvider.GetFutureMemberships(userInfo.MasterCustomerId, userInfo.SubCustomerId, false);
+                                userInfo.PastMemberships = AppProvider.GetPastMemberships(userInfo.MasterCustomerId, userInfo.SubCustomerId, false);
+                                userInfo.CartItems = AppProvider.GetShoppingCartItems(userInfo.MasterCustomerId, userInfo.SubCustomerId, null, null, null, null, null, null);
                                 System.Web.HttpContext.Current.Session["MembershipExists"] = userInfo.RenewalExists || userInfo.MembershipExists;
                                 System.Web.HttpContext.Current.Session["RenewalExists"] = userInfo.RenewalExists;
                                 List<UserInfo> ulist = new List<UserInfo>();
