@@ -199,14 +199,8 @@ namespace MyCart.Controllers
             if (Session["users"] == null)
                 return RedirectToAction("Index", "Home");
 
-            string OrderNumber = string.Empty;
             List<UserInfo> users = (List<UserInfo>)Session["users"];
             System.Web.HttpContext.Current.Session["OrderNumber"] = users[0].OrderNo;
-
-            if (System.Web.HttpContext.Current.Session["OrderNumber"] != null && !string.IsNullOrEmpty(System.Web.HttpContext.Current.Session["OrderNumber"].ToString()))
-            {
-                OrderNumber = System.Web.HttpContext.Current.Session["OrderNumber"].ToString();
-            }
 
             int index = 0; // for single user 
             if(users != null && users.Count > index && users[index] != null)
@@ -513,11 +507,9 @@ namespace MyCart.Controllers
                 return RedirectToAction("Index", "Home");
 
             List<UserInfo> users = (List<UserInfo>)System.Web.HttpContext.Current.Session["users"];
-            string orderdetails = string.Empty;
             EntireOrderSummaryParameters entireOrderParameters = AppProvider.APIGetOrderSummary(users[0].OrderNo);
             if (entireOrderParameters != null)
             {
-                WebShoppingCartItem cartitems = users[0].CartItems.Where(x => x.Subsystem == "MTG" && (x.ProductTypeCode == "M" || x.OrderLineNumber == 1)).FirstOrDefault();
                 ccinfo.IsCardSelected = true;
                 AppProvider.stateAssociation = StateAssociation;
                 SL.Data.MessageResult result = AppProvider.APIMyCartPayOrder(ccinfo, vissues);
@@ -623,8 +615,6 @@ namespace MyCart.Controllers
         public string TriggerSEAsync()
         {
             string Url = ConfigurationManager.AppSettings["ShuffleexchangeAPIWEBEX"].ToString();
-            NetworkCredential myNetworkCredential = null;
-            Uri uri = new Uri(Url);
             System.Net.HttpWebRequest webRequest = (System.Net.HttpWebRequest)WebRequest.Create(Url);
             webRequest.Method = "GET";
             webRequest.Timeout = 900000;
@@ -923,13 +913,6 @@ namespace MyCart.Controllers
                                         {
                                             AdditionalOrderInfoList question = users[0].Infos.Where(x => x.QuestionId == data[k].QuestionId).FirstOrDefault();
                                             string newVal = string.Empty;
-                                            long displayOrder = 0;
-                                            string optionDescription = string.Empty;
-                                            if (question != null)
-                                            {
-                                                displayOrder = Convert.ToInt64(question.DisplayOrder);
-                                                optionDescription = question.OptionDescription;
-                                            }
                                             if (question.AdditionalSubCodes != null)
                                             {
                                                 if (question.OptionType == "CHECKBOX" && data[k].SelectedSubCode.Contains(','))
@@ -991,7 +974,6 @@ namespace MyCart.Controllers
                 List<UserInfo> users = (List<UserInfo>)Session["users"];
                 users[0].CartItems = AppProvider.GetShoppingCartItems(users[0].MasterCustomerId, users[0].SubCustomerId);
 
-                string strsubsystems = System.Configuration.ConfigurationManager.AppSettings["subSystem"].ToString();
                 if (users[0].CartItems.Where(x => x.Subsystem == "MTG").Count() > 0)
                 {
                     return Json(new { success = true }, JsonRequestBehavior.AllowGet);
